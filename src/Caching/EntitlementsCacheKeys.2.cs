@@ -2,7 +2,7 @@ using MiriDex.Contracts.Entitlements;
 
 namespace MiriDex.Client.Entitlements.Caching;
 
-internal static class EntitlementsCacheKeys
+internal static partial class EntitlementsCacheKeys
 {
     /// <summary>
     /// Distinct prefixes keep a customer's fresh and last-known-good entries apart.
@@ -22,9 +22,6 @@ internal static class EntitlementsCacheKeys
 
     private static string Create(string prefix, string product, CustomerReference reference)
     {
-        // Lowercasing with the invariant culture keeps keys identical whatever the thread's
-        // current culture.
-        string kind = reference.Kind.ToString().ToLowerInvariant();
-        return $"{prefix}:{product}:{kind}:{reference.Value:D}";
+        return $"{prefix}:{Normalize(product)}:{Normalize(reference)}";
     }
 }

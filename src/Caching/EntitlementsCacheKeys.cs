@@ -7,18 +7,8 @@ namespace MiriDex.Client.Entitlements.Caching;
 /// and "billing" share one entry. The two tier prefixes keep fresh and last-known-good entries
 /// apart for the same customer.
 /// </summary>
-internal static class EntitlementsCacheKeys
+internal static partial class EntitlementsCacheKeys
 {
-    public static string CreateFresh(string product, CustomerReference reference)
-    {
-        return $"entitlements:fresh:{Normalize(product)}:{Normalize(reference)}";
-    }
-
-    public static string CreateLastKnownGood(string product, CustomerReference reference)
-    {
-        return $"entitlements:last-known-good:{Normalize(product)}:{Normalize(reference)}";
-    }
-
     /// <summary>
     /// Throws on null rather than building a key from a missing product.
     /// </summary>

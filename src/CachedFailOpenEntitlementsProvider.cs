@@ -125,7 +125,10 @@ internal sealed partial class CachedFailOpenEntitlementsProvider : IEntitlements
                     emptyResponse,
                     _timeProvider.GetUtcNow());
 
-                _ = _cache.Set(freshKey, emptyEntry, TimeSpan.FromSeconds(60));
+                _ = _cache.Set(
+                    freshKey,
+                    emptyEntry,
+                    TimeSpan.FromSeconds(EntitlementsProviderOptions.NOT_FOUND_TTL_SECONDS));
                 // Removing the last-known-good entry stops an earlier successful answer from being
                 // served as stale for a customer who now does not exist.
                 _cache.Remove(lastKnownGoodKey);
